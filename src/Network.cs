@@ -816,7 +816,7 @@ public class Network : MonoBehaviour
                 Kol++;
                 if (Kol == 20)
                 {
-                    yield return null;
+                    yield break;
                 }
                 yield return new WaitForSeconds(0.1f);
             }
@@ -836,7 +836,7 @@ public class Network : MonoBehaviour
                     Kol++;
                     if (Kol == 20)
                     {
-                        yield return null;
+                        yield break;
                     }
                     yield return new WaitForSeconds(0.1f);
                 }
@@ -866,7 +866,7 @@ public class Network : MonoBehaviour
                     Kol++;
                     if (Kol == 20)
                     {
-                        yield return null;
+                        yield break;
                     }
                     yield return new WaitForSeconds(0.1f);
                 }
@@ -895,7 +895,7 @@ public class Network : MonoBehaviour
             Kol++;
             if (Kol == 20)
             {
-                yield return null;
+                yield break;
             }
             yield return new WaitForSeconds(0.1f);
         }
@@ -914,7 +914,7 @@ public class Network : MonoBehaviour
             Kol++;
             if (Kol == 20)
             {
-                yield return null;
+                yield break;
             }
             yield return new WaitForSeconds(0.1f);
         }
@@ -934,7 +934,7 @@ public class Network : MonoBehaviour
             Kol++;
             if (Kol == 20)
             {
-                yield return null;
+                yield break;
             }
             yield return new WaitForSeconds(0.1f);
         }

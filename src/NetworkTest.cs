@@ -62,7 +62,7 @@ public class NetworkTest : MonoBehaviour
 
         if (GUILayout.Button("Аuthorization"))
         {
-            StartCoroutine(NT.Аuthorization("test2014", "YOUR_PASSWORD"));
+            StartCoroutine(NT.Аuthorization(login, password));
         }
 
         if (GUILayout.Button("СheckListEvents"))
