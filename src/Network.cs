@@ -235,7 +235,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -277,7 +277,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -312,7 +312,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -333,6 +333,7 @@ public class Network : MonoBehaviour
             if (Message[0] == "ok")
             {
                 SessionOpen = false;
+                AuthorSuccess = false;
             }
             else if (Message[0] == "error")
             {
@@ -358,7 +359,7 @@ public class Network : MonoBehaviour
                 {
                     yield return new WaitForSeconds(0.0005f);
                 }
-                tempSTR = tempSTR + "ID:" + CurLevel.Value + " " + NameLevels[NameLevels.Count - 1] + "\r\n";
+                tempSTR = tempSTR + "ID:" + CurLevel.Value + " " + (NameLevels.Count > 0 ? NameLevels[NameLevels.Count - 1] : string.Empty) + "\r\n";
         }
 
         LoadSuccess = true;
@@ -381,7 +382,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -409,7 +410,7 @@ public class Network : MonoBehaviour
                 NameLevel = TempSTR[1];
 
                 NameLevels.Add(NameLevel);
-                NameToId.Add(NameLevel, Index);
+                NameToId[NameLevel] = Index;
 
                 Brifings.Add(Brifings.Count, TempSTR[0]);
                 string[] TMPSTR = TempSTR[2].Split(new char[] { '&' }, 2);
@@ -448,7 +449,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -509,7 +510,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -561,7 +562,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -621,7 +622,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -672,7 +673,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -683,7 +684,7 @@ public class Network : MonoBehaviour
 
             if (Request.isDone)
             {
-                SessionOpen = true;
+                break;
             }
         }
 
@@ -748,6 +749,7 @@ public class Network : MonoBehaviour
     // Отправка запроса на сервер
     private IEnumerator RequestToServer()
     {
+        StandbyTime = 5;
         Request = new WWW(ServerUrl + "/cmd1.php", FormNetwork.data, Headers);
         yield return Request;
 
@@ -958,7 +960,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {
@@ -1010,6 +1012,7 @@ public class Network : MonoBehaviour
     public IEnumerator Save_result(ParserLogs.Parametrs InputResult)
     {
         string[] temp = InputResult.Solve.Split('^');
+        CleanForm();
         FormNetwork.AddField("data", "save_unsaved_solves" + DELIMETER_COMMAND + temp[1] + DELIMETER_PARAMETERS + "server_time:2015.04.03.12.05.02" + DELIMETER_PARAMETERS + "account_id:" + InputResult.ID_Account);
         
         ActiveSession = true;
@@ -1021,7 +1024,7 @@ public class Network : MonoBehaviour
         {
             yield return new WaitForSeconds(0.1f);
             // Ожидаем 5 секунд 
-            StandbyTime = StandbyTime - Time.deltaTime;
+            StandbyTime = StandbyTime - 0.1f;
 
             if (StandbyTime <= 0)
             {

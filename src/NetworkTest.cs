@@ -149,7 +149,7 @@ public class NetworkTest : MonoBehaviour
             StartCoroutine(EnterAccount());
         }
 
-        if (request.isDone)
+        if (request.isDone && request.text.Split('^')[0] == "ok")
         {
                 Token = request.text.Split('^')[1];
         }

@@ -101,6 +101,9 @@ public class NetworkTests
         Assert.Equal("Используй цикл.", Net.Brifings[1]);
         Assert.Equal(new[] { "##########", "#R.......E#", "##########" }, Net.Levels[1]);
 
+        Click("LoadLevels");
+        Assert.True(Net.LoadSuccess);
+
         Click("Logout");
         Assert.False(Net.SessionOpen);
 
@@ -153,6 +156,52 @@ public class NetworkTests
     }
 
     [Fact]
+    public void UnsavedSolvesSentRightAfterOpeningASessionAreSaved()
+    {
+        Run(Net.OpenSession());
+        Run(Net.OutParametrs(new List <ParserLogs.Parametrs> { new ParserLogs.Parametrs { Solve = "save_result^id_competitions:10~id_task:101", ID_Account = 2 } }));
+        Run(Net.Get_Result(2, 10));
+        Assert.Equal(new[] { 101 }, Net.ID_levels);
+    }
+
+    [Fact]
+    public void AClosedSessionEndsEventSelectionAndLevelLoadingWithTheServersError()
+    {
+        Run(Net.LoginInSystem("player1", "secret1"));
+        Run(Net.SelectionEvent(0));
+        Run(Net.Logout());
+
+        Run(Net.SelectEvents(0));
+        Assert.False(Net.StatusEventSuccess);
+        Assert.Equal("Сессия не открыта", Net.textError);
+
+        Run(Net.LoadLevelsEvent());
+        Assert.True(Net.LoadSuccess);
+        Assert.Empty(Net.NameLevels);
+    }
+
+    [Fact]
+    public void ARequestWaitsFiveSecondsForItsAnswerHoweverManyCameBefore()
+    {
+        Run(Net.LoginInSystem("player1", "secret1"));
+        for (int i = 0; i < 20; i++)
+        {
+            Run(Net.СheckListEvents());
+        }
+
+        TcpListener Silent = new TcpListener(IPAddress.Loopback, 0);
+        Silent.Start();
+        Net.Initial("http://127.0.0.1:" + ((IPEndPoint)Silent.LocalEndpoint).Port + "=127.0.0.1;", "test");
+        Net.ChangeServer(1);
+        Net.StartCoroutine(Net.Logout());
+        Engine.Run(4.5f);
+        Assert.Equal(string.Empty, Net.textError);
+        Engine.Run(3);
+        Silent.Stop();
+        Assert.Equal("Превышен лимит ожидания ответа.", Net.textError);
+    }
+
+    [Fact]
     public void WrongPasswordEndsTheLoginAndTheNextLoginListsEachCompetitionOnce()
     {
         Run(Net.LoginInSystem("player1", "wrong"));
@@ -165,9 +214,14 @@ public class NetworkTests
     }
 
     [Fact]
-    public void LogoutWithoutASessionShowsTheServersError()
+    public void LogoutLetsAnotherAccountLogInAndWithoutASessionShowsTheServersError()
     {
         Run(Net.Logout());
         Assert.Equal("Сессия не открыта", Net.textError);
+
+        Run(Net.LoginInSystem("player1", "secret1"));
+        Run(Net.Logout());
+        Run(Net.LoginInSystem("player2", "secret2"));
+        Assert.Equal(2, Net.ID);
     }
 }

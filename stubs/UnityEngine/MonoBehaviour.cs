@@ -101,18 +101,11 @@ namespace UnityEngine
         }
     }
 
-    public static class Time
-    {
-        public static float deltaTime { get; internal set; }  // Real time of the last frame
-    }
-
     public static class Engine
     {
         private static readonly List <Coroutine> running = new List <Coroutine>();
 
         private static readonly Stopwatch clock = Stopwatch.StartNew();
-
-        private static double lastFrame;
 
         internal static string clicked;  // The label clicked for the next frame
 
@@ -196,10 +189,6 @@ namespace UnityEngine
         // One frame: Start on each new component, the due coroutines, then OnGUI
         public static void Frame()
         {
-            double now = clock.Elapsed.TotalSeconds;
-            Time.deltaTime = (float)(now - lastFrame);
-            lastFrame = now;
-
             Send("Start");
 
             foreach (Coroutine coroutine in running.ToList())
