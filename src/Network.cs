@@ -31,7 +31,7 @@ public class Network : MonoBehaviour
 
     private string UserAgent;
 
-    private int Year, Mouth, Day;
+    private int Year, Month, Day;
 
     private int Hour, Minute, Second;
 
@@ -721,13 +721,13 @@ public class Network : MonoBehaviour
                             string[] Tempstr = TempSTR2[1].Split('.');
 
                             Year = int.Parse(Tempstr[0]);
-                            Mouth = int.Parse(Tempstr[1]);
+                            Month = int.Parse(Tempstr[1]);
                             Day = int.Parse(Tempstr[2]);
                             Hour = int.Parse(Tempstr[3]);
                             Minute = int.Parse(Tempstr[4]);
                             Second = int.Parse(Tempstr[5]);
 
-                            ServerTime = new System.DateTime(Year, Mouth, Day, Hour, Minute, Second);
+                            ServerTime = new System.DateTime(Year, Month, Day, Hour, Minute, Second);
 
                             System.TimeSpan TT = new System.TimeSpan(0, -1, 00, 00, 00);
 
