@@ -121,7 +121,7 @@ public class Network : MonoBehaviour
         VerBuild = VB;
 
         string[] temp = STR.Split(';');
-        string str1, str2;
+        string Url, Ip;
         string[] SubTemp = null;
 
         foreach (string sub in temp)
@@ -132,16 +132,16 @@ public class Network : MonoBehaviour
             }
 
             SubTemp = sub.Split('=');
-            str1 = SubTemp[0];
-            str2 = SubTemp[1];
+            Url = SubTemp[0];
+            Ip = SubTemp[1];
 
             if (SubTemp.Length > 2)
             {
                 GameObject.Find("TGame").GetComponent <Interface>().FillServerList(SubTemp[2]);
             }
 
-            UrlsToIp.Add(str1, str2);
-            Urls.Add(str1);
+            UrlsToIp.Add(Url, Ip);
+            Urls.Add(Url);
         }
 
         CurrentIndexUrl = 0;
