@@ -266,9 +266,7 @@ public class Network : MonoBehaviour
     {
         CleanForm();
 
-        string str = "finish";
-
-        FormNetwork.AddField("data", str);
+        FormNetwork.AddField("data", "finish");
         ActiveSession = true;
         StartCoroutine(RequestToServer());
 
@@ -300,9 +298,7 @@ public class Network : MonoBehaviour
     {
         CleanForm();
 
-        string str = "logout";
-
-        FormNetwork.AddField("data", str);
+        FormNetwork.AddField("data", "logout");
         ActiveSession = true;
         StartCoroutine(RequestToServer());
         string[] Message = null;
@@ -370,9 +366,9 @@ public class Network : MonoBehaviour
     public IEnumerator LoadLevel(int Index, int IDLevel)
     {
         CleanForm();
-        string str = "get_task" + DELIMETER_COMMAND + 
-                     "id" + DELIMETER_PARAMETERS_EQUALS + IDLevel;
-        FormNetwork.AddField("data", str);
+        string command = "get_task" + DELIMETER_COMMAND + 
+                         "id" + DELIMETER_PARAMETERS_EQUALS + IDLevel;
+        FormNetwork.AddField("data", command);
         ActiveSession = true;
         StartCoroutine(RequestToServer());
         string[] Message = null;
@@ -438,8 +434,8 @@ public class Network : MonoBehaviour
         GameObject.Find("TGame").GetComponent <TGame>().log.AddLineLocalFile("E " + CurrentIDevent);
 
         CleanForm();
-        string str = "get_competition_tasks" + DELIMETER_COMMAND + "id" + DELIMETER_PARAMETERS_EQUALS + CurrentIDevent;
-        FormNetwork.AddField("data", str);
+        string command = "get_competition_tasks" + DELIMETER_COMMAND + "id" + DELIMETER_PARAMETERS_EQUALS + CurrentIDevent;
+        FormNetwork.AddField("data", command);
         ActiveSession = true;
         StartCoroutine(RequestToServer());
         string[] Message = null;
@@ -551,8 +547,7 @@ public class Network : MonoBehaviour
     {
         СheckListSuccess = false;
         CleanForm();
-        string str = "competitions_list";
-        FormNetwork.AddField("data", str);
+        FormNetwork.AddField("data", "competitions_list");
         ActiveSession = true;
         StartCoroutine(RequestToServer());
         string[] Message = null;
@@ -729,9 +724,7 @@ public class Network : MonoBehaviour
 
                             ServerTime = new System.DateTime(Year, Month, Day, Hour, Minute, Second);
 
-                            System.TimeSpan TT = new System.TimeSpan(0, -1, 00, 00, 00);
-
-                            ServerTime = ServerTime.Add(TT);
+                            ServerTime = ServerTime.Add(new System.TimeSpan(0, -1, 00, 00, 00));
 
                             timeSpan = ServerTime - CurTime;
 
