@@ -1004,7 +1004,7 @@ public class Network : MonoBehaviour
 
     public IEnumerator Save_result(ParserLogs.Parametrs InputResult)
     {
-        string[] temp = InputResult.Solve.Split('^');
+        string[] temp = InputResult.Solve.Split(DELIMETER_COMMAND);
         CleanForm();
         FormNetwork.AddField("data", "save_unsaved_solves" + DELIMETER_COMMAND + temp[1] + DELIMETER_PARAMETERS + "server_time:2015.04.03.12.05.02" + DELIMETER_PARAMETERS + "account_id:" + InputResult.ID_Account);
         
