@@ -1,4 +1,4 @@
-// The jobs of ../shared/JOBS.md, through the scene object "TGame" as the game joins it, the stand-in
+// What the network component does, through the scene object "TGame" as the game joins it, the stand-in
 // engine's frame loop and the stand-in game server started in this process on a free port.
 using System;
 using System.Collections.Generic;
